@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using Microsoft.Win32;
 
 namespace CampusPresense.Staff
 {
@@ -505,6 +507,93 @@ namespace CampusPresense.Staff
                 f.AcceptButton = ok;
                 f.CancelButton = cancel;
                 return f.ShowDialog() == DialogResult.OK ? t.Text : null;
+            }
+        }
+    }
+
+    // -- install and uninstall for the current user --------------------------
+
+    internal static class Installer
+    {
+        private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Program.AppId;
+
+        private static string Folder { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", Program.AppName); } }
+        private static string Shortcut { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), Program.AppName + ".url"); } }
+
+        public static int Install()
+        {
+            try
+            {
+                // the copy's name has no "setup", so starting it opens the app
+                string exe = Path.Combine(Folder, Program.AppName + ".exe");
+                Directory.CreateDirectory(Folder);
+                File.Copy(Application.ExecutablePath, exe, true);
+                // a plain .url shortcut needs no COM
+                File.WriteAllLines(Shortcut, new[] { "[InternetShortcut]", "URL=" + new Uri(exe).AbsoluteUri, "IconFile=" + exe, "IconIndex=0" });
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(UninstallKey))
+                {
+                    key.SetValue("DisplayName", Program.AppName);
+                    key.SetValue("DisplayVersion", Program.Version);
+                    key.SetValue("DisplayIcon", exe);
+                    key.SetValue("InstallLocation", Folder);
+                    key.SetValue("UninstallString", "\"" + exe + "\" --uninstall");
+                    key.SetValue("QuietUninstallString", "\"" + exe + "\" --uninstall --quiet");
+                }
+                System.Diagnostics.Process.Start(exe);
+                return 0;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("The app couldn't be installed:\n\n" + ex.Message, Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return 1;
+            }
+        }
+
+        // The data folder stays: it holds the settings and the browser profile, where the offline
+        // scanner keeps gate scans that may not have synced yet.
+        public static int Uninstall(bool quiet)
+        {
+            if (!quiet && MessageBox.Show("Remove " + Program.AppName + " from this PC?", Program.AppName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                return 1;
+            try
+            {
+                File.Delete(Shortcut);
+                Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
+                // Windows can't delete a running program but can move it out of the folder first.
+                if (Application.ExecutablePath.StartsWith(Folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    File.Move(Application.ExecutablePath, Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+                if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
+            }
+            catch (Exception ex)
+            {
+                if (!quiet) MessageBox.Show("The app couldn't be removed:\n\n" + ex.Message, Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return 1;
+            }
+            if (!quiet) MessageBox.Show(Program.AppName + " was removed.", Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return 0;
+        }
+    }
+
+    // -- Windows calls (system menu, the other copy's window) ----------------
+
+    internal static class Native
+    {
+        [DllImport("user32.dll")] public static extern IntPtr GetSystemMenu(IntPtr hWnd, bool bRevert);
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)] public static extern bool AppendMenu(IntPtr hMenu, int uFlags, IntPtr uIDNewItem, string lpNewItem);
+        [DllImport("user32.dll")] private static extern bool IsIconic(IntPtr hWnd);
+        [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
+        [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr hWnd);
+
+        public static void FocusOtherCopy()
+        {
+            System.Diagnostics.Process self = System.Diagnostics.Process.GetCurrentProcess();
+            foreach (System.Diagnostics.Process p in System.Diagnostics.Process.GetProcessesByName(self.ProcessName))
+            {
+                if (p.Id == self.Id || p.MainWindowHandle == IntPtr.Zero) continue;
+                // 9 is SW_RESTORE: a minimised window comes back at its normal size
+                if (IsIconic(p.MainWindowHandle)) ShowWindow(p.MainWindowHandle, 9);
+                SetForegroundWindow(p.MainWindowHandle);
+                return;
             }
         }
     }
