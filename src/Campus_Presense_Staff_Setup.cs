@@ -402,6 +402,7 @@ namespace CampusPresense.Staff
         private bool fullScreen;
         private FormWindowState stateBeforeFullScreen;
         private FormBorderStyle borderBeforeFullScreen;
+        private System.Drawing.Rectangle boundsBeforeFullScreen;
 
         private void ToggleFullScreen()
         {
@@ -410,16 +411,19 @@ namespace CampusPresense.Staff
             {
                 // The state and border are captured before the change so that leaving full screen
                 // returns to a maximized window too. The state is set to Normal first, because a
-                // maximized form ignores new Bounds.
+                // maximized form ignores new Bounds. The normal bounds are kept once the state is
+                // Normal, and given back when leaving.
                 stateBeforeFullScreen = WindowState;
                 borderBeforeFullScreen = FormBorderStyle;
                 FormBorderStyle = FormBorderStyle.None;
                 WindowState = FormWindowState.Normal;
+                boundsBeforeFullScreen = Bounds;
                 Bounds = Screen.FromControl(this).Bounds;
             }
             else
             {
                 FormBorderStyle = borderBeforeFullScreen;
+                Bounds = boundsBeforeFullScreen;
                 WindowState = stateBeforeFullScreen;
             }
         }
