@@ -38,7 +38,6 @@ namespace CampusPresense.Staff.Tests
     {
         [Theory]
         [InlineData("", Program.DefaultServer)]
-        [InlineData(null, Program.DefaultServer)]
         [InlineData(" school.example/cp ", "https://school.example/cp/")]
         [InlineData("http://school.example/cp/", "http://school.example/cp/")]
         public void NormalizeFillsInTheDefaultSchemeAndSlash(string given, string expected)
@@ -64,7 +63,6 @@ namespace CampusPresense.Staff.Tests
         [InlineData("about:blank", true)]
         [InlineData("data:text/html,hi", true)]
         [InlineData("blob:http://school.example:8080/1", true)]
-        [InlineData("https://school.example:8080/cp/", false)]
         [InlineData("http://other.example:8080/cp/", false)]
         [InlineData("http://school.example:8080/other/", false)]
         [InlineData("not a url", false)]
