@@ -59,9 +59,9 @@ namespace CampusPresense.Staff.Tests
 
                 // Server address…: Cancel keeps the address, Save takes the new one and opens it
                 Harness.Click(app.Window, "Server address…");
-                Prompt(f => Harness.Click(f, "Cancel"));
+                Dialog("Server address", f => Harness.Click(f, "Cancel"));
                 Harness.Click(app.Window, "Server address…");
-                Prompt(f => { Harness.Ui(f, () => f.Controls.OfType<TextBox>().First().Text = address.TrimEnd('/')); Harness.Click(f, "Save"); });
+                Dialog("Server address", f => { Harness.Ui(f, () => f.Controls.OfType<TextBox>().First().Text = address.TrimEnd('/')); Harness.Click(f, "Save"); });
                 app.WaitTitle("Can't reach the server");
                 Assert.Contains("server=" + address, File.ReadAllLines(Path.Combine(Program.DataDir, "settings.ini")));
 
@@ -80,11 +80,12 @@ namespace CampusPresense.Staff.Tests
             }
         }
 
-        private static void Prompt(Action<Form> answer)
+        // answers a dialog and waits until it is gone, so the window is out of its modal loop
+        private static void Dialog(string title, Action<Form> answer)
         {
-            Form prompt = Harness.Find<Form>(f => f.Text == "Server address");
-            answer(prompt);
-            Harness.Wait(() => !Application.OpenForms.Cast<Form>().Contains(prompt));
+            Form dialog = Harness.Find<Form>(f => f.Text == title);
+            answer(dialog);
+            Harness.Wait(() => !Application.OpenForms.Cast<Form>().Contains(dialog));
         }
 
         [Fact]
@@ -120,10 +121,9 @@ namespace CampusPresense.Staff.Tests
                 app.SysCommand(0x1004);
                 Harness.Wait(() => Harness.Ui(app.Window, () => app.Window.Bounds) == Screen.PrimaryScreen.Bounds);
                 app.SysCommand(0x1003);
-                Prompt(f => Harness.Click(f, "Cancel"));
+                Dialog("Server address", f => Harness.Click(f, "Cancel"));
                 app.SysCommand(0x1005);
-                Form about = Harness.Find<Form>(f => f.Text == "About");
-                Harness.Ui(about, () => { about.Close(); return 0; });
+                Dialog("About", f => Harness.Click(f, "OK"));
             }
         }
 
