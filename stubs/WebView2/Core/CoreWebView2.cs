@@ -134,7 +134,10 @@ namespace Microsoft.Web.WebView2.Core
             Match title = Regex.Match(html, @"<title>(.*?)</title>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
             DocumentTitle = title.Success ? Text(title.Groups[1].Value) : uri;
 
+            // a clicked link held the focus: the control keeps it, so keys still reach the window
+            bool focused = page.ContainsFocus;
             page.Controls.Clear();
+            if (focused) page.Parent.Focus();
             foreach (Match part in Parts.Matches(html))
             {
                 if (part.Groups[2].Success)
