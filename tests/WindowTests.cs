@@ -19,7 +19,7 @@ namespace CampusPresense.Staff.Tests
         }
 
         [Fact]
-        public void TheDashboardOpensAndTheTitleFollowsThePage()
+        public void TheTitleFollowsThePageLinksOffTheServerAreCancelledAndPopUpsOnItOpenInTheSameWindow()
         {
             using (Portal portal = new Portal())
             using (App app = new App(portal.Address))
@@ -27,16 +27,6 @@ namespace CampusPresense.Staff.Tests
                 app.WaitTitle("Dashboard");
                 Assert.Equal("Dashboard — Campus Presense Staff", app.Title);
                 Assert.Contains("/CampusPresense_2.0/admin/dashboard.php Mozilla/5.0 (WebView2 stand-in) CampusPresenseStaff/1.1.0", portal.Requests);
-            }
-        }
-
-        [Fact]
-        public void LinksOffTheServerAreCancelledAndPopUpsOnItOpenInTheSameWindow()
-        {
-            using (Portal portal = new Portal())
-            using (App app = new App(portal.Address))
-            {
-                app.WaitTitle("Dashboard");
                 ConcurrentQueue<CoreWebView2WebErrorStatus> done = Navigations(app);
                 Harness.Click(app.Window, "Help (off the server)");
                 Harness.Wait(() => done.Contains(CoreWebView2WebErrorStatus.OperationCanceled));
