@@ -64,6 +64,13 @@ namespace CampusPresense.Staff.Tests
             return exit.Task;
         }
 
+        // waits for a start to end, or fails the test instead of hanging the run
+        public static T Result<T>(Task<T> task)
+        {
+            Wait(() => task.IsCompleted);
+            return task.Result;
+        }
+
         public static T Find<T>(Func<T, bool> match) where T : Form
         {
             T found = null;
@@ -157,7 +164,7 @@ namespace CampusPresense.Staff.Tests
         public void Dispose()
         {
             if (!exit.IsCompleted) Window.BeginInvoke((Action)Window.Close);
-            Assert.Equal(0, exit.Result);
+            Assert.Equal(0, Harness.Result(exit));
         }
     }
 }

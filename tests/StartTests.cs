@@ -49,7 +49,7 @@ namespace CampusPresense.Staff.Tests
                     Assert.Equal(0, Main());
                     Assert.Single(Application.OpenForms.OfType<MainWindow>());
                     window.BeginInvoke((Action)window.Close);
-                    Assert.Equal(0, first.Result);
+                    Assert.Equal(0, Harness.Result(first));
                 }
             }
             finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", null); }
@@ -79,7 +79,7 @@ namespace CampusPresense.Staff.Tests
             var start = Harness.Start(() => AppStart.Run(null));
             Form prompt = Harness.Find<Form>(f => f.Text == Program.AppName);
             Harness.Click(prompt, "No");
-            Assert.Equal(1, start.Result);
+            Assert.Equal(1, Harness.Result(start));
         }
 
         [Fact]
@@ -95,7 +95,7 @@ namespace CampusPresense.Staff.Tests
             Process session = Run(setup, home, "");
             try
             {
-                session.WaitForExit();
+                Harness.Wait(() => session.HasExited);
                 Assert.Equal(0, session.ExitCode);
                 Assert.True(File.Exists(installed));
                 Assert.Equal(new[] { "[InternetShortcut]", "URL=" + new Uri(installed).AbsoluteUri, "IconFile=" + installed, "IconIndex=0" }, File.ReadAllLines(shortcut));
@@ -106,7 +106,7 @@ namespace CampusPresense.Staff.Tests
                 Harness.Wait(() => File.Exists(Path.Combine(data, "runtime", Program.WebViewVersion, "WebView2Loader.dll")));
 
                 Process uninstall = Run(installed, home, "--uninstall --quiet");
-                uninstall.WaitForExit();
+                Harness.Wait(() => uninstall.HasExited);
                 Assert.Equal(0, uninstall.ExitCode);
                 Assert.False(Directory.Exists(folder));
                 Assert.False(File.Exists(shortcut));

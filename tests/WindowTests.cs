@@ -70,12 +70,14 @@ namespace CampusPresense.Staff.Tests
             }
         }
 
-        // answers a dialog and waits until it is gone, so the window is out of its modal loop
+        // answers a dialog and waits until the window is enabled again: until then, Mono's
+        // modal loop ignores a close or a click sent to it
         private static void Dialog(string title, Action<Form> answer)
         {
             Form dialog = Harness.Find<Form>(f => f.Text == title);
             answer(dialog);
-            Harness.Wait(() => !Application.OpenForms.Cast<Form>().Contains(dialog));
+            MainWindow window = Application.OpenForms.OfType<MainWindow>().Single();
+            Harness.Wait(() => !Application.OpenForms.Cast<Form>().Contains(dialog) && Harness.Ui(window, () => window.Enabled));
         }
 
         [Fact]
@@ -139,7 +141,7 @@ namespace CampusPresense.Staff.Tests
                 {
                     File.WriteAllLines(settings, new[] { "bounds=" + bounds, "maximized=1" });
                     Settings.Load();
-                    Tuple<Rectangle, FormWindowState> opened = Harness.Start(() => { using (MainWindow w = new MainWindow()) return Tuple.Create(w.Bounds, w.WindowState); }).Result;
+                    Tuple<Rectangle, FormWindowState> opened = Harness.Result(Harness.Start(() => { using (MainWindow w = new MainWindow()) return Tuple.Create(w.Bounds, w.WindowState); }));
                     Assert.Equal(Tuple.Create(standard, FormWindowState.Maximized), opened);
                 }
             }
