@@ -161,10 +161,16 @@ namespace CampusPresense.Staff.Tests
             Harness.Ui(Window, () => { Message m = Message.Create(Window.Handle, 0x100, (IntPtr)key, IntPtr.Zero); return Window.PreProcessMessage(ref m); });
         }
 
+        // closes the window as its close box does; Mono ignores a close that comes while it is
+        // still leaving a dialog's modal loop, so the close is sent again until the window goes
         public void Dispose()
         {
-            if (!exit.IsCompleted) Window.BeginInvoke((Action)Window.Close);
-            Assert.Equal(0, Harness.Result(exit));
+            Harness.Wait(() =>
+            {
+                if (!exit.IsCompleted && Window.IsHandleCreated) Window.BeginInvoke((Action)Window.Close);
+                return exit.Wait(2000);
+            });
+            Assert.Equal(0, exit.Result);
         }
     }
 }
