@@ -47,12 +47,14 @@ namespace CampusPresense.Staff.Tests
                 app.WaitTitle("Can't reach the server");
                 Assert.Contains(Harness.All(app.Window), c => c.Text.Contains("Reason: CannotConnect"));
 
-                // Server address…: Cancel keeps the address, Save takes the new one and opens it
+                // Server address…: Cancel keeps the address, Save takes the new one and opens it,
+                // which fails too and brings the offline page back
+                ConcurrentQueue<CoreWebView2WebErrorStatus> done = Navigations(app);
                 Harness.Click(app.Window, "Server address…");
                 Dialog("Server address", f => Harness.Click(f, "Cancel"));
                 Harness.Click(app.Window, "Server address…");
                 Dialog("Server address", f => { Harness.Ui(f, () => f.Controls.OfType<TextBox>().First().Text = address.TrimEnd('/')); Harness.Click(f, "Save"); });
-                app.WaitTitle("Can't reach the server");
+                Harness.Wait(() => done.Count == 2);
                 Assert.Contains("server=" + address, File.ReadAllLines(Path.Combine(Program.DataDir, "settings.ini")));
 
                 using (new Portal(port))
