@@ -85,10 +85,13 @@ namespace CampusPresense.Staff.Tests
         [Fact]
         public void FullScreenGivesBackTheSizeAndState()
         {
+            string data = Harness.NewFolder();
+            Rectangle before;
             using (Portal portal = new Portal())
-            using (App app = new App(portal.Address))
+            using (App app = new App(portal.Address, data))
             {
-                Rectangle before = Harness.Ui(app.Window, () => app.Window.Bounds);
+                app.WaitTitle("Dashboard"); // as a person, once the window is up
+                before = Harness.Ui(app.Window, () => app.Window.Bounds);
                 app.Key(Keys.F11);
                 Assert.Equal(Screen.PrimaryScreen.Bounds, Harness.Ui(app.Window, () => app.Window.Bounds));
                 Assert.Equal(FormBorderStyle.None, Harness.Ui(app.Window, () => app.Window.FormBorderStyle));
@@ -96,7 +99,9 @@ namespace CampusPresense.Staff.Tests
                 Assert.Equal(before, Harness.Ui(app.Window, () => app.Window.Bounds));
                 Assert.Equal(FormBorderStyle.Sizable, Harness.Ui(app.Window, () => app.Window.FormBorderStyle));
                 Assert.Equal(FormWindowState.Normal, Harness.Ui(app.Window, () => app.Window.WindowState));
+                app.Key(Keys.F11); // closed in full screen
             }
+            Assert.Contains("bounds=" + before.X + "," + before.Y + "," + before.Width + "," + before.Height, File.ReadAllLines(Path.Combine(data, "settings.ini")));
         }
 
         [Fact]
