@@ -28,18 +28,18 @@ namespace CampusPresense.Staff
             Application.SetCompatibleTextRenderingDefault(false);
 
             string exeName = Path.GetFileNameWithoutExtension(Application.ExecutablePath);
-            List<string> args0 = new List<string>(args);
+            List<string> argList = new List<string>(args);
 
             // behaviour is decided by how the program is named and what it's told —
             // a name with "setup" installs, a name with "portable" runs anywhere
-            if (args0.Contains("--uninstall"))
-                return Installer.Uninstall(args0.Contains("--quiet"));
+            if (argList.Contains("--uninstall"))
+                return Installer.Uninstall(argList.Contains("--quiet"));
             // Setup is checked before portable mode and before the data folder exists, so an
             // executable name containing both words installs.
-            if (args0.Contains("--install") || exeName.IndexOf("setup", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (argList.Contains("--install") || exeName.IndexOf("setup", StringComparison.OrdinalIgnoreCase) >= 0)
                 return Installer.Install();
 
-            Portable = args0.Contains("--portable") || exeName.IndexOf("portable", StringComparison.OrdinalIgnoreCase) >= 0;
+            Portable = argList.Contains("--portable") || exeName.IndexOf("portable", StringComparison.OrdinalIgnoreCase) >= 0;
             DataDir = Portable ? Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "Campus Presense Staff Data")
                                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppId);
             Directory.CreateDirectory(DataDir);
