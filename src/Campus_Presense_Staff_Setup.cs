@@ -279,10 +279,9 @@ namespace CampusPresense.Staff
             {
                 try
                 {
-                    Microsoft.Web.WebView2.Core.CoreWebView2EnvironmentOptions webOptions = new Microsoft.Web.WebView2.Core.CoreWebView2EnvironmentOptions();
                     // A null browser folder means the installed runtime is used. The user data
                     // lives under DataDir, so a portable copy carries its own cookies and cache.
-                    Microsoft.Web.WebView2.Core.CoreWebView2Environment env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, System.IO.Path.Combine(Program.DataDir, "WebView2"), webOptions);
+                    Microsoft.Web.WebView2.Core.CoreWebView2Environment env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, Path.Combine(Program.DataDir, "WebView2"), new Microsoft.Web.WebView2.Core.CoreWebView2EnvironmentOptions());
                     await web.EnsureCoreWebView2Async(env);
                     SetUpBrowser();
                     web.CoreWebView2.Navigate(Server.Page("admin/dashboard.php"));
@@ -388,8 +387,7 @@ namespace CampusPresense.Staff
 
         private void ChangeServer()
         {
-            string current = Server.Base;
-            string address = Prompt.Show("Server address", "Address of the Campus Presense site (ask your administrator):", current);
+            string address = Prompt.Show("Server address", "Address of the Campus Presense site (ask your administrator):", Server.Base);
             // Cancel returns null and leaves the setting unchanged. An empty entry becomes the
             // default server through Normalize.
             if (address == null) return;
