@@ -426,11 +426,11 @@ namespace CampusPresense.Staff
             }
         }
 
-        protected override bool ProcessCmdKey(ref Message msg, System.Windows.Forms.Keys keyData)
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
-            if (keyData == System.Windows.Forms.Keys.F11) { ToggleFullScreen(); return true; }
+            if (keyData == Keys.F11) { ToggleFullScreen(); return true; }
             // Escape is taken only while in full screen, so the page still receives it otherwise.
-            if (keyData == System.Windows.Forms.Keys.Escape && fullScreen) { ToggleFullScreen(); return true; }
+            if (keyData == Keys.Escape && fullScreen) { ToggleFullScreen(); return true; }
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
